@@ -8,7 +8,6 @@ using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Threading;
 using Microsoft.Win32;
-using Lantedor.Crypto;
 
 namespace Lantedor.SaaS.Updater
 {
