@@ -19,15 +19,21 @@ namespace Lantedor.SaaS.Updater.Tests
 		public void BindsOptionsByNameOrLongNameAndSkipsWhatNothingTakes()
 		{
 			var arguments = new UpdaterCommandLineArguments();
-			CommandLine.Process(arguments, new[] { "/opt/Updater.exe", "/D", "/tmp/directory", "/LAUNCH", "App.exe", "stray", "/wait", "soon", "/pid", "12", "/d", "/q" });
+			CommandLine.Process(arguments, new[] { "/opt/Updater.exe", "/D", "/tmp/directory", "/LAUNCH", "App.exe", "stray", "/wait", "soon", "/pid", "12" });
 
 			Assert.Equal("/tmp/directory", arguments.Directory);
-			Assert.True(arguments.Debug);
+			Assert.Null(arguments.Debug);
 			Assert.Equal("App.exe", arguments.Launch);
 			Assert.Null(arguments.Wait);
 			Assert.Equal(12, arguments.ProcessId);
-			Assert.True(arguments.QuietMode);
 			Assert.Null(arguments.Installer);
+
+			var debug = new UpdaterCommandLineArguments();
+			CommandLine.Process(debug, new[] { "/d", "/q" });
+
+			Assert.True(debug.Debug);
+			Assert.True(debug.QuietMode);
+			Assert.Null(debug.Directory);
 		}
 	}
 }
