@@ -602,7 +602,7 @@ namespace Lantedor.SaaS.Updater
 				if (dwUnionChoice == UnionChoice.File)
 				{
 					WINTRUST_FILE_INFO info = new WINTRUST_FILE_INFO();
-					Marshal.PtrToStructure(pInfoStruct, info);
+					info = (WINTRUST_FILE_INFO)Marshal.PtrToStructure(pInfoStruct, typeof(WINTRUST_FILE_INFO));
 					info.Dispose();
 					Marshal.DestroyStructure(pInfoStruct, typeof(WINTRUST_FILE_INFO));
 				}
@@ -817,6 +817,7 @@ namespace Lantedor.SaaS.Updater
 				Marshal.StructureToPtr(wintrustData, pWVTData, true);
 
 				result = WinVerifyTrust(IntPtr.Zero, pGuid, pWVTData);
+				wintrustData.Dispose();
 			}
 
 			return result;
