@@ -601,8 +601,7 @@ namespace Lantedor.SaaS.Updater
 			{
 				if (dwUnionChoice == UnionChoice.File)
 				{
-					WINTRUST_FILE_INFO info = new WINTRUST_FILE_INFO();
-					info = (WINTRUST_FILE_INFO)Marshal.PtrToStructure(pInfoStruct, typeof(WINTRUST_FILE_INFO));
+					WINTRUST_FILE_INFO info = (WINTRUST_FILE_INFO)Marshal.PtrToStructure(pInfoStruct, typeof(WINTRUST_FILE_INFO));
 					info.Dispose();
 					Marshal.DestroyStructure(pInfoStruct, typeof(WINTRUST_FILE_INFO));
 				}
