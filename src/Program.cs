@@ -380,9 +380,9 @@ namespace Lantedor.SaaS.Updater
 					{
 						string installFolder = key.GetValue("InstallFolder") as string;
 						string installerVersion = key.GetValue("InstallerVersion") as string;
-						string sCVersion = key.GetValue("SCVersion") as string;
+						string scVersion = key.GetValue("SCVersion") as string;
 
-						if ((installFolder != null) && Version.TryParse(installerVersion, out var installer) && Version.TryParse(sCVersion, out var sc))
+						if ((installFolder != null) && Version.TryParse(installerVersion, out var installer) && Version.TryParse(scVersion, out var sc))
 						{
 							// Install date is unknown here, so DateTime.MinValue stands in for it.
 							products.Add(new Product("Security Center SaaS", sc, installer, installFolder, null, CompanyName, DateTime.MinValue));
