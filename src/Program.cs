@@ -89,7 +89,7 @@ namespace Lantedor.SaaS.Updater
 
 			bool success = false;
 			string installerFilename = null;
-			if ((string.IsNullOrEmpty(arguments.Installer) == false))
+			if (string.IsNullOrEmpty(arguments.Installer) == false)
 			{
 				try
 				{
@@ -781,7 +781,7 @@ namespace Lantedor.SaaS.Updater
 
 
 			Product latestProduct = null;
-			if ((string.IsNullOrEmpty(installerFilename) == false))
+			if (string.IsNullOrEmpty(installerFilename) == false)
 			{
 
 				foreach (var product in listProducts)
