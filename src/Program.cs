@@ -261,7 +261,7 @@ namespace Lantedor.SaaS.Updater
 						processStarter.Arguments += $"/sku /d {arguments.Directory} /tx {arguments.Token}";
 					}
 
-					LogCommandLine($"{processFilename}", processStarter.Arguments);
+					LogCommandLine(processFilename, processStarter.Arguments);
 
 					Process.Start(processStarter);
 				}
